@@ -272,8 +272,8 @@ namespace isa_RAM_MapGen
 					int underBarInd = filenameSave.LastIndexOf('_');
 					filenameSave = filenameSave.Remove(underBarInd);
 					System.Console.WriteLine("id= " + filenameSave);
-					// Remove anything before the last '\'
-					underBarInd = filenameSave.LastIndexOf('\\')+1;
+					// Remove anything before the last folder separator
+					underBarInd = filenameSave.LastIndexOf(Path.DirectorySeparatorChar)+1;
 					filenameSave = filenameSave.Substring(underBarInd);
 					// Set up some fixed internal variables based on the projection chosen, but the options can be overridden
 					if(projection == "mercator" || projection == "azimuthalNP" || projection == "azimuthalSP") {
@@ -824,7 +824,7 @@ namespace isa_RAM_MapGen
 							if(moduleRender == 1) {
 								// Module textures are named by body, projection and palette only,
 								// so a rerun overwrites them.
-								bmp.Save(currentPath+"\\gui_"+filenameSave+"_"+projection+"_"+isaCLRMode+".png",System.Drawing.Imaging.ImageFormat.Png);
+								bmp.Save(currentPath+Path.DirectorySeparatorChar+"gui_"+filenameSave+"_"+projection+"_"+isaCLRMode+".png",System.Drawing.Imaging.ImageFormat.Png);
 							} else {
 								// Other outputs go to the working directory, and the name records
 								// the palette, projection, size and limits used.

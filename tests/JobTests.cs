@@ -186,6 +186,21 @@ namespace isa_RAM_MapGen.Tests
 		}
 
 		[Fact]
+		public void TextureUsesTheBodysLimitsFromHiloDat() {
+			Csv("Kerbin_elevation.csv", "90;-180;2000", "-90;180;300");
+			Assert.Contains("hilo.dat not found!!", Run("texture"));
+			Csv("hilo.dat", "Kerbin;-1000;2000");
+			Assert.Contains("Processed data for Kerbin.", Run("texture"));
+			using(Bitmap bmp = Png("gui_Kerbin_ISA_Topo.png")) {
+				Assert.Equal(new Size(400,256), bmp.Size);
+				Rgb(bmp,0,0,255,255,255);
+				// 1300 m above the low limit of a 3000 m span
+				Rgb(bmp,399,199,0,255,72);
+				Assert.True(Black(bmp,0,220));
+			}
+		}
+
+		[Fact]
 		public void FastLetsTheLastRecordOfAPixelWin() {
 			Csv("Moon_elevation.csv", "90;-180;-100", "90;-180;1378");
 			const string name = "Moon_Topo_ISA_400x200_-100-1378m.png";
