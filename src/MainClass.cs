@@ -623,6 +623,41 @@ namespace isa_RAM_MapGen
 									}
 								}
 							}
+							// Fill each black pixel of the map with the average colour of its plotted
+							// neighbours, read from a copy so that filled pixels do not spread further
+							if(gapAway == 1) {
+								using (Bitmap plotted = new Bitmap(bmp)) {
+									for(pixelLine=0;pixelLine<mapHeight;pixelLine++) {
+										for(pixelRow=0;pixelRow<mapWidth;pixelRow++) {
+											Color pixel = plotted.GetPixel(pixelRow,pixelLine);
+											if(pixel.R == 0 && pixel.G == 0 && pixel.B == 0) {
+												pixelsAround = 0;
+												pixelsAroundRed = 0;
+												pixelsAroundGreen = 0;
+												pixelsAroundBlue = 0;
+												for(int aroundY=pixelLine-1;aroundY<=pixelLine+1;aroundY++) {
+													for(int aroundX=pixelRow-1;aroundX<=pixelRow+1;aroundX++) {
+														if(aroundX >= 0 && aroundX < mapWidth && aroundY >= 0 && aroundY < mapHeight) {
+															Color around = plotted.GetPixel(aroundX,aroundY);
+															// The pixel itself is black, so only neighbours count
+															if(around.R != 0 || around.G != 0 || around.B != 0) {
+																pixelsAround++;
+																pixelsAroundRed = pixelsAroundRed+around.R;
+																pixelsAroundGreen = pixelsAroundGreen+around.G;
+																pixelsAroundBlue = pixelsAroundBlue+around.B;
+															}
+														}
+													}
+												}
+												if(pixelsAround > 0) {
+													bmp.SetPixel(pixelRow,pixelLine,Color.FromArgb((int)Math.Round(pixelsAroundRed/pixelsAround),
+														(int)Math.Round(pixelsAroundGreen/pixelsAround),(int)Math.Round(pixelsAroundBlue/pixelsAround)));
+												}
+											}
+										}
+									}
+								}
+							}
 							// Grid overlay data points add
 							if(grid == 1 && projection != "Polars") {
 								// Meridians start one spacing east of -180, so the left edge has

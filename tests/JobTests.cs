@@ -201,6 +201,26 @@ namespace isa_RAM_MapGen.Tests
 		}
 
 		[Fact]
+		public void GapawayFillsGapsFromPlottedNeighboursOnlyBeforeTheGrid() {
+			Globe("Moon_elevation.csv", (lat,lon) => 500);
+			// A lone point at column 400, row 200 of the 800x400 map
+			Csv("Dot_elevation.csv", "0;0;500");
+			Run("800 gapaway");
+			using(Bitmap bmp = Png("Moon_Topo_ISA_800x400_0-500m.png")) {
+				Assert.DoesNotContain(true, from x in Enumerable.Range(0,800) from y in Enumerable.Range(0,400) select Black(bmp,x,y));
+			}
+			using(Bitmap bmp = Png("Dot_Topo_ISA_800x400_0-500m.png")) {
+				Rgb(bmp,401,201,255,255,255);
+				Assert.True(Black(bmp,402,200));
+			}
+			// Longitude -150 is column 67, latitude 0 row 200
+			Run("800 gapaway gridb30");
+			using(Bitmap bmp = Png("Moon_Topo_ISA_800x400_0-500m.png")) {
+				Assert.True(Black(bmp,67,200));
+			}
+		}
+
+		[Fact]
 		public void FastLetsTheLastRecordOfAPixelWin() {
 			Csv("Moon_elevation.csv", "90;-180;-100", "90;-180;1378");
 			const string name = "Moon_Topo_ISA_400x200_-100-1378m.png";
