@@ -7,9 +7,9 @@ using System.Globalization;
 namespace isa_RAM_MapGen
 {
 	/// <summary>
-	/// Entry class that turns every "*elevation.csv" in the working folder into a PNG map. All
-	/// settings live in static fields, so values set for one file carry over to the next unless
-	/// they are reset in the file loop.
+	/// Entry class that turns every "*elevation.csv" in the working folder, or only the CSV file
+	/// named on the command line, into a PNG map. All settings live in static fields, so values
+	/// set for one file carry over to the next unless they are reset in the file loop.
 	/// </summary>
 	class MainClass
 	{
@@ -240,8 +240,9 @@ namespace isa_RAM_MapGen
 					System.Console.WriteLine("hilo.dat not found!!");
 				}
 			}
-			// Here we get the list of CSV files in the current directory
+			// Here we get the list of CSV files in the current directory, or the one named on the command line
 			string[] files = Directory.GetFiles(currentPath,"*elevation.csv");
+			if(file != null) files = new string[] {file};
 			foreach(string f in files) {
 				if(f!=null) {
 					// Attempt to scale down the resolution if this is a module texture run

@@ -96,6 +96,14 @@ namespace isa_RAM_MapGen.Tests
 		}
 
 		[Fact]
+		public void CsvNamedOnTheCommandLineIsTheOnlyOneRendered() {
+			Csv("Kerbin_elevation.csv", "0;0;100");
+			Csv("Mun_elevation.csv", "0;0;200");
+			Run("Mun_elevation.csv");
+			Assert.Equal(new[] {"Mun_Topo_ISA_400x200_0-200m.png"}, Pngs());
+		}
+
+		[Fact]
 		public void PalettesGreyAndNatural() {
 			Csv("Moon_elevation.csv", "90;-180;-2000", "-90;180;550", "90;180;50");
 			Run("grey");
