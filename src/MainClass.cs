@@ -395,8 +395,7 @@ namespace isa_RAM_MapGen
 									}
 									// Two polar discs side by side, each with radius
 									// (mapWidth/2-1)/2 and centred at mapWidth/4. The south disc
-									// is shifted by a fixed 200 pixels, which equals half the
-									// width only when the width is 400.
+									// is shifted right by half the width.
 									if(projection == "Polars") {
 										if(pixYfloat > 0) {
 											pixX = (int)Math.Round((mapWidth/2-1)/2*Math.Cos(pixYfloat*Math.PI/180)*Math.Cos(pixXfloat*Math.PI/180)
@@ -406,7 +405,7 @@ namespace isa_RAM_MapGen
 										}
 										if(pixYfloat < 0) {
 											pixX = (int)Math.Round((mapWidth/2-1)/2*Math.Cos(pixYfloat*Math.PI/180)*Math.Cos(pixXfloat*Math.PI/180)
-												+(mapWidth)/4)+200;
+												+(mapWidth)/4)+(int)(mapWidth/2);
 											pixY = (int)Math.Round((mapWidth/2-1)/2*Math.Cos(pixYfloat*Math.PI/180)*Math.Sin(pixXfloat*Math.PI/180)
 												+(mapWidth)/4);
 										}

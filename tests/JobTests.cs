@@ -137,10 +137,11 @@ namespace isa_RAM_MapGen.Tests
 				Rgb(bmp,200,200,255,255,255);
 			}
 			Assert.Contains("Azimuthal projection supports azimuthalNP and azimuthalSP", Run("azimuthalXX"));
-			Run("polar");
-			using(Bitmap bmp = Png("Moon_Topo_Polars_400x200_0-1000m.png")) {
-				Rgb(bmp,100,100,255,255,255);
-				Rgb(bmp,300,100,255,255,255);
+			// The south disc is centred half the width right of the north one
+			Run("polar 800");
+			using(Bitmap bmp = Png("Moon_Topo_Polars_800x400_0-1000m.png")) {
+				Rgb(bmp,200,200,255,255,255);
+				Rgb(bmp,600,200,255,255,255);
 			}
 		}
 
