@@ -554,7 +554,7 @@ namespace isa_RAM_MapGen
 												isaRed = 255;
 												isaGreen = 255;
 												isaBlue = 255;
-											} else if(pixYfloat <= -10 || pixYfloat >= 10 && elevation > 4900) {
+											} else if((pixYfloat <= -10 || pixYfloat >= 10) && elevation > 4900) {
 												isaRed = 255;
 												isaGreen = 255;
 												isaBlue = 255;

@@ -104,7 +104,7 @@ namespace isa_RAM_MapGen.Tests
 		}
 
 		[Fact]
-		public void PalettesGreyAndNatural() {
+		public void PalettesGreyNaturalAndSpecial1() {
 			Csv("Moon_elevation.csv", "90;-180;-2000", "-90;180;550", "90;180;50");
 			Run("grey");
 			// 2550 m over 255 steps: 10 m a step
@@ -118,6 +118,13 @@ namespace isa_RAM_MapGen.Tests
 				Rgb(bmp,0,0,65,62,205);
 				Rgb(bmp,399,199,188,138,63);
 				Rgb(bmp,399,0,32,127,58);
+			}
+			// special1: at latitude -45 (row 149) -500 m is ocean, above 4900 m cloud
+			Csv("Moon_elevation.csv", "-45;-180;-500", "-45;180;4950");
+			Run("special1");
+			using(Bitmap bmp = Png("Moon_special1_ISA_400x200_-500-4950m.png")) {
+				Rgb(bmp,0,149,0,38,81);
+				Rgb(bmp,399,149,255,255,255);
 			}
 		}
 
