@@ -414,10 +414,10 @@ namespace isa_RAM_MapGen
 									if(isaCLRMode == "Topo") {
 									//From 0m-255m (55). On the last 51 steps: Change only red from 51 to 255
 										double maxRange = (isaCLRmaxElevation-isaCLRminElevation)/1478;
-										colorValue = (elevation-isaCLRminElevation)/maxRange;
-										// Values that fall between the bands, such as 51.5 or
-										// 98.5, or values from 1478 to 1479, match no band. They
-										// keep the colour left by the previous record.
+										// Rounded to a whole step and held at 0 below the lower
+										// limit, so every value falls in a band.
+										colorValue = Math.Round((elevation-isaCLRminElevation)/maxRange);
+										if(colorValue < 0) colorValue = 0;
 										if(colorValue >= 0 && colorValue <=  51) {
 											isaRed = (int)Math.Round(51+colorValue);
 											isaGreen = 0;
@@ -460,10 +460,8 @@ namespace isa_RAM_MapGen
 											isaGreen = (int)Math.Round(colorValue-1223);
 											isaBlue = (int)Math.Round(colorValue-1223);
 										}
-										// Anything above the span is drawn white. Values below the
-										// minimum give a negative colorValue, match no band, and
-										// keep the earlier colour.
-										if(colorValue > 1479) {
+										// Anything above the span is drawn white.
+										if(colorValue > 1478) {
 											isaRed = 255;
 											isaGreen = 255;
 											isaBlue = 255;

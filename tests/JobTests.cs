@@ -86,6 +86,18 @@ namespace isa_RAM_MapGen.Tests
 		}
 
 		[Fact]
+		public void TopoColoursValuesBetweenBandsAndBelowTheLowerLimit() {
+			// 51.4 lies between the first two bands, -100 below bot0
+			Csv("Moon_elevation.csv", "90;-180;1478", "90;180;51.4", "-90;180;1478", "-90;-180;-100");
+			Run("top1478 bot0");
+			using(Bitmap bmp = Png("Moon_Topo_ISA_400x200_0-1478m.png")) {
+				Rgb(bmp,0,0,255,255,255);
+				Rgb(bmp,399,0,102,0,108);
+				Rgb(bmp,0,199,51,0,57);
+			}
+		}
+
+		[Fact]
 		public void SizeNumberGivesWidthAndHalfHeight() {
 			Csv("Moon_elevation.csv", "-90;180;1000");
 			Run("800");
