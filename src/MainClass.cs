@@ -342,6 +342,8 @@ namespace isa_RAM_MapGen
 									if(pixXfloat < -180) pixXfloat = (double)(pixXfloat+360);
 									if(pixXfloat > 180) pixXfloat = (double)(pixXfloat-360);
 									
+									// A record that the projection does not place stays left of the image and is not drawn
+									pixX = -1;
 									// Set projection mode, "ISA" is the standard starting projection which all others are based upon
 									if(projection == "ISA") {
 										// Equirectangular mapping. At 400x200, latitude 90 gives y

@@ -150,6 +150,8 @@ namespace isa_RAM_MapGen.Tests
 			Run("azimuthalNP");
 			using(Bitmap bmp = Png("Moon_Topo_azimuthalNP_400x400_0-1000m.png")) {
 				Rgb(bmp,200,200,255,255,255);
+				// The records at and south of the equator are not placed, so not drawn
+				Assert.True(Black(bmp,0,0));
 			}
 			Run("azimuthalSP");
 			using(Bitmap bmp = Png("Moon_Topo_azimuthalSP_400x400_0-1000m.png")) {
