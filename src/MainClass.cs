@@ -122,8 +122,6 @@ namespace isa_RAM_MapGen
 					if(arg=="polar") projection = "Polars";
 					if(arg=="fast") fastMode = 1;
 					if(converts) {
-						// Options are read left to right, so "scale" placed before the width
-						// number sizes its strip from the older height.
 						mapWidth = double.Parse(arg);
 						mapHeight = mapWidth/2;
 					}
@@ -133,9 +131,6 @@ namespace isa_RAM_MapGen
 					if(arg=="gapaway") gapAway = 1;
 					if(arg=="scale") { 
 						scaleOn = 1;
-						// The scale strip is 10% of the map height at the moment this option is
-						// read. At 400x200 that is 20 pixels added below the map.
-						mapHeightScale = 0.1*mapHeight;
 					}
 					if(arg=="mercator") projection = "mercator";
 					if(arg.StartsWith("azimuthal")) {
@@ -213,6 +208,9 @@ namespace isa_RAM_MapGen
 					if(arg=="autoscale") autoScale = 1;
 				}
 			}
+			// The scale strip is 10% of the map height that the options leave. At 400x200 that is
+			// 20 pixels added below the map.
+			if(scaleOn == 1) mapHeightScale = 0.1*mapHeight;
 			// Load up the hi/lo elevations for modules use if the texture ("texture") is passed in as an option
 			if(moduleRender == 1) {
 				// Each line of hilo.dat is "Name;low;high". Only Kerbin, Mun and Minmus are read,

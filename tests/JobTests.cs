@@ -201,6 +201,11 @@ namespace isa_RAM_MapGen.Tests
 				// The labels are drawn left of the frame
 				Assert.Contains(false, from x in Enumerable.Range(0,40) from y in Enumerable.Range(200,20) select Black(bmp,x,y));
 			}
+			// The strip takes the height that all options leave, whatever their order
+			Run("scale 800");
+			using(Bitmap bmp = Png("Moon_Topo_ISA_800x400_0-1000m_scale.png")) {
+				Assert.Equal(new Size(800,440), bmp.Size);
+			}
 		}
 
 		[Fact]
