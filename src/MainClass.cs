@@ -202,7 +202,7 @@ namespace isa_RAM_MapGen
 							customBottom = 1;
 							isaCLRminElevation = double.Parse(arg.Substring(3));
 						} else {
-							System.Console.WriteLine("You need to provide a number along with \"top\". Example top3000. Ignoring option.");
+							System.Console.WriteLine("You need to provide a number along with \"bot\". Example bot-500. Ignoring option.");
 						}
 					}
 					if(arg=="autoscale") autoScale = 1;

@@ -213,6 +213,7 @@ namespace isa_RAM_MapGen.Tests
 			Csv("Moon_elevation.csv", "90;-180;300", "-90;180;-300", "90;180;0");
 			string output = Run("grey top100 bot-100 top bot");
 			Assert.Contains("You need to provide a number along with \"top\". Example top3000.", output);
+			Assert.Contains("You need to provide a number along with \"bot\". Example bot-500.", output);
 			using(Bitmap bmp = Png("Moon_greyscale_ISA_400x200_-100-100m.png")) {
 				Rgb(bmp,0,0,255,255,255);
 				Assert.True(Black(bmp,399,199));
