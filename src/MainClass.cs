@@ -792,7 +792,7 @@ namespace isa_RAM_MapGen
 								double sntPlTmHeight = (double)(0.800*prWidth);
 								double sntPlTmWidth = (double)(0.400*mapHeightScale);
 								// These print the white bar color to have the stuff in the right places
-								gfx.FillRectangle(new SolidBrush(Color.FromArgb(255,255,255)), (float)origWidth,(float)origHeight,(float)prWidth,(float)prHeight);
+								gfx.FillRectangle(Brushes.White, (float)origWidth,(float)origHeight,(float)prWidth,(float)prHeight);
 								//Create the colors and the color scale placement bar
 								Rectangle rect = new Rectangle((int)(origWidth+2), (int)(origHeight+2), (int)(prWidth-4), (int)(prHeight-4));
 								// The start and end colours are placeholders. InterpolationColors
@@ -823,10 +823,11 @@ namespace isa_RAM_MapGen
                     				Font Tahoma = new Font(SystemFonts.DefaultFont.FontFamily, (float)(prHeight/2), FontStyle.Regular);
                     				// The labels show the limits actually used, so an autoscaled
                     				// bar reads the file's own extremes.
-                    				gfx.DrawString(isaCLRminElevation+"m",Tahoma, new SolidBrush(Color.FromArgb(255,255,255)),
+                    				gfx.DrawString(isaCLRminElevation+"m",Tahoma, Brushes.White,
                     				               new PointF((float)(0.05*mapWidth),(float)(1.005*origHeight)));
-                    				gfx.DrawString(isaCLRmaxElevation+"m",Tahoma, new SolidBrush(Color.FromArgb(255,255,255)),
+                    				gfx.DrawString(isaCLRmaxElevation+"m",Tahoma, Brushes.White,
                     				               new PointF((float)(0.90*mapWidth),(float)(1.005*origHeight)));
+                    				Tahoma.Dispose();
                     				// The "_scale" suffix is set only for Topo and greyscale. It
                     				// stays set for all later files in the run.
                     				scaleflagfilename = "_scale";
@@ -846,12 +847,14 @@ namespace isa_RAM_MapGen
                     				linBr.InterpolationColors = blend;
                     				gfx.FillRectangle(linBr, (float)(origWidth+2), (float)(origHeight+2), (float)(prWidth-6), (float)(prHeight-4));
                     				Font Tahoma = new Font(SystemFonts.DefaultFont.FontFamily, (float)(prHeight/2), FontStyle.Regular);
-                    				gfx.DrawString(isaCLRminElevation+"m",Tahoma, new SolidBrush(Color.FromArgb(255,255,255)),
+                    				gfx.DrawString(isaCLRminElevation+"m",Tahoma, Brushes.White,
                     				               new PointF((float)(0.05*mapWidth),(float)(1.005*origHeight)));
-                    				gfx.DrawString(isaCLRmaxElevation+"m",Tahoma, new SolidBrush(Color.FromArgb(255,255,255)),
+                    				gfx.DrawString(isaCLRmaxElevation+"m",Tahoma, Brushes.White,
                     				               new PointF((float)(0.90*mapWidth),(float)(1.005*origHeight)));
+                    				Tahoma.Dispose();
                     				scaleflagfilename = "_scale";
 								}
+								linBr.Dispose();
 							}
 							//Save it to the disk as a file now with bmp so it doesn't lock up the file
 							if(moduleRender == 1) {
