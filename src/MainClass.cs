@@ -335,10 +335,10 @@ namespace isa_RAM_MapGen
 									elevation = double.Parse(points[2],ni);
 									
 									// Some elevation or color selection algorithm goes in here
-									if(pixYfloat < -90) pixYfloat = (double)(pixYfloat+180);
-									if(pixYfloat > 90) pixYfloat = (double)(pixYfloat-180);
-									if(pixXfloat < -180) pixXfloat = (double)(pixXfloat+360);
-									if(pixXfloat > 180) pixXfloat = (double)(pixXfloat-360);
+									if(pixYfloat < -90) pixYfloat = pixYfloat+180;
+									if(pixYfloat > 90) pixYfloat = pixYfloat-180;
+									if(pixXfloat < -180) pixXfloat = pixXfloat+360;
+									if(pixXfloat > 180) pixXfloat = pixXfloat-360;
 									
 									// A record that the projection does not place stays left of the image and is not drawn
 									pixX = -1;
@@ -470,8 +470,6 @@ namespace isa_RAM_MapGen
 									if(isaCLRMode == "natural") {
 										//Color algorithm taken from htp://www.shadedrelief.com/natural3/pages/textures.html
 										//No maximum Range
-										double maxRange = isaCLRmaxElevation/255;
-										double naturalValue = (elevation)/maxRange;
 										
 										if(elevation <= -1000) {
 											isaRed = 65;
@@ -563,8 +561,8 @@ namespace isa_RAM_MapGen
 										// they are clamped to 0..255. Without them, both limits
 										// came from this file's scan, so values stay in range.
 										if(customTop==1 || customBottom==1) {
-											double maxRange = ((double)isaCLRmaxElevation-(double)isaCLRminElevation)/255;
-											double greyValue = ((double)elevation+(-1*(double)isaCLRminElevation))/maxRange;
+											double maxRange = (isaCLRmaxElevation-isaCLRminElevation)/255;
+											double greyValue = (elevation+(-1*isaCLRminElevation))/maxRange;
 											if(greyValue > 255) greyValue = 255;
 											if(greyValue < 0) greyValue = 0;
 											isaRed = (int)Math.Round(greyValue);
@@ -572,8 +570,8 @@ namespace isa_RAM_MapGen
 											isaBlue = (int)Math.Round(greyValue);
 										}
 										else {
-											double maxRange = ((double)isaCLRmaxElevation-(double)isaCLRminElevation)/255;
-											double greyValue = ((double)elevation+(-1*(double)isaCLRminElevation))/maxRange;
+											double maxRange = (isaCLRmaxElevation-isaCLRminElevation)/255;
+											double greyValue = (elevation+(-1*isaCLRminElevation))/maxRange;
 											isaRed = (int)Math.Round(greyValue);
 											isaGreen = (int)Math.Round(greyValue);
 											isaBlue = (int)Math.Round(greyValue);
@@ -783,14 +781,10 @@ namespace isa_RAM_MapGen
 								// Layout of the bar within the strip, using the bar strip height.
 								// At 400 wide with a 20 px strip, the white frame is x 40 to 360
 								// and y 205 to 215.
-								double origWidth = (double)(0.1*mapWidth);
-								double origHeight = (double)(0.25*mapHeightScale+mapHeight);
-								double prWidth = (double)(0.8*mapWidth);
-								double prHeight = (double)(0.5*mapHeightScale);
-								double sntWidth = (double)(0.103*mapWidth);
-								double sntHeight = (double)(0.3*mapHeightScale+mapHeight);
-								double sntPlTmHeight = (double)(0.800*prWidth);
-								double sntPlTmWidth = (double)(0.400*mapHeightScale);
+								double origWidth = 0.1*mapWidth;
+								double origHeight = 0.25*mapHeightScale+mapHeight;
+								double prWidth = 0.8*mapWidth;
+								double prHeight = 0.5*mapHeightScale;
 								// These print the white bar color to have the stuff in the right places
 								gfx.FillRectangle(Brushes.White, (float)origWidth,(float)origHeight,(float)prWidth,(float)prHeight);
 								//Create the colors and the color scale placement bar
