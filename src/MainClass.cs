@@ -781,19 +781,19 @@ namespace isa_RAM_MapGen
 								// Layout of the bar within the strip, using the bar strip height.
 								// At 400 wide with a 20 px strip, the white frame is x 40 to 360
 								// and y 205 to 215.
-								double origWidth = 0.1*mapWidth;
-								double origHeight = 0.25*mapHeightScale+mapHeight;
-								double prWidth = 0.8*mapWidth;
-								double prHeight = 0.5*mapHeightScale;
+								double barLeft = 0.1*mapWidth;
+								double barTop = 0.25*mapHeightScale+mapHeight;
+								double barWidth = 0.8*mapWidth;
+								double barHeight = 0.5*mapHeightScale;
 								// These print the white bar color to have the stuff in the right places
-								gfx.FillRectangle(Brushes.White, (float)origWidth,(float)origHeight,(float)prWidth,(float)prHeight);
+								gfx.FillRectangle(Brushes.White, (float)barLeft,(float)barTop,(float)barWidth,(float)barHeight);
 								//Create the colors and the color scale placement bar
-								Rectangle rect = new Rectangle((int)(origWidth+2), (int)(origHeight+2), (int)(prWidth-4), (int)(prHeight-4));
+								Rectangle rect = new Rectangle((int)(barLeft+2), (int)(barTop+2), (int)(barWidth-4), (int)(barHeight-4));
 								// The start and end colours are placeholders. InterpolationColors
 								// below replaces them with the palette stops.
 								LinearGradientBrush linBr = new LinearGradientBrush(rect, Color.White, Color.White, LinearGradientMode.Horizontal);
 								if(isaCLRMode == "Topo") {
-									Color[] clors =
+									Color[] colors =
 									{
 										Color.FromArgb(51,0,57),
 										Color.FromArgb(102,0,108),
@@ -810,23 +810,23 @@ namespace isa_RAM_MapGen
                         				0f, 0.035f, 0.066f, 0.136f, 0.308f, 0.482f, 0.655f, 0.828f, 1f
                     				};
                     				ColorBlend blend = new ColorBlend();
-                    				blend.Colors = clors;
+                    				blend.Colors = colors;
                     				blend.Positions = pos;
                     				linBr.InterpolationColors = blend;
-                    				gfx.FillRectangle(linBr, (float)(origWidth+2), (float)(origHeight+2), (float)(prWidth-6), (float)(prHeight-4));
-                    				Font Tahoma = new Font(SystemFonts.DefaultFont.FontFamily, (float)(prHeight/2), FontStyle.Regular);
+                    				gfx.FillRectangle(linBr, (float)(barLeft+2), (float)(barTop+2), (float)(barWidth-6), (float)(barHeight-4));
+                    				Font Tahoma = new Font(SystemFonts.DefaultFont.FontFamily, (float)(barHeight/2), FontStyle.Regular);
                     				// The labels show the limits actually used, so an autoscaled
                     				// bar reads the file's own extremes.
                     				gfx.DrawString(isaCLRminElevation+"m",Tahoma, Brushes.White,
-                    				               new PointF((float)(0.05*mapWidth),(float)(1.005*origHeight)));
+                    				               new PointF((float)(0.05*mapWidth),(float)(1.005*barTop)));
                     				gfx.DrawString(isaCLRmaxElevation+"m",Tahoma, Brushes.White,
-                    				               new PointF((float)(0.90*mapWidth),(float)(1.005*origHeight)));
+                    				               new PointF((float)(0.90*mapWidth),(float)(1.005*barTop)));
                     				Tahoma.Dispose();
                     				// The "_scale" suffix is set only for Topo and greyscale. It
                     				// stays set for all later files in the run.
                     				scaleflagfilename = "_scale";
 								} else if(isaCLRMode == "greyscale") {
-									Color[] clors =
+									Color[] colors =
 									{
 										Color.FromArgb(0,0,0),
 										Color.FromArgb(255,255,255)
@@ -836,15 +836,15 @@ namespace isa_RAM_MapGen
                         				0f, 1f
                     				};
                     				ColorBlend blend = new ColorBlend();
-                    				blend.Colors = clors;
+                    				blend.Colors = colors;
                     				blend.Positions = pos;
                     				linBr.InterpolationColors = blend;
-                    				gfx.FillRectangle(linBr, (float)(origWidth+2), (float)(origHeight+2), (float)(prWidth-6), (float)(prHeight-4));
-                    				Font Tahoma = new Font(SystemFonts.DefaultFont.FontFamily, (float)(prHeight/2), FontStyle.Regular);
+                    				gfx.FillRectangle(linBr, (float)(barLeft+2), (float)(barTop+2), (float)(barWidth-6), (float)(barHeight-4));
+                    				Font Tahoma = new Font(SystemFonts.DefaultFont.FontFamily, (float)(barHeight/2), FontStyle.Regular);
                     				gfx.DrawString(isaCLRminElevation+"m",Tahoma, Brushes.White,
-                    				               new PointF((float)(0.05*mapWidth),(float)(1.005*origHeight)));
+                    				               new PointF((float)(0.05*mapWidth),(float)(1.005*barTop)));
                     				gfx.DrawString(isaCLRmaxElevation+"m",Tahoma, Brushes.White,
-                    				               new PointF((float)(0.90*mapWidth),(float)(1.005*origHeight)));
+                    				               new PointF((float)(0.90*mapWidth),(float)(1.005*barTop)));
                     				Tahoma.Dispose();
                     				scaleflagfilename = "_scale";
 								}
