@@ -216,8 +216,8 @@ namespace isa_RAM_MapGen
 				// Each line of hilo.dat is "Name;low;high". Only Kerbin, Mun and Minmus are read,
 				// and each needs at least three fields or the index throws.
 				if(File.Exists("hilo.dat")){
-					string[] hit = System.IO.File.ReadAllLines("hilo.dat");
-					foreach(string line in hit)
+					string[] hiloLines = System.IO.File.ReadAllLines("hilo.dat");
+					foreach(string line in hiloLines)
 					{
 						string[] hilo = line.Split(';');
 						if(hilo[0]=="Kerbin") {
@@ -354,19 +354,19 @@ namespace isa_RAM_MapGen
 									// Mercator projection math (See wikipedia article on Mercator): https://en.wikipedia.org/wiki/Mercator_projection
 									if(projection == "mercator") {
 										// Mercator y runs to infinity at the poles. Near ±85.0511°
-										// the value pjt4 reaches 0 or 1, which fills the square
+										// the value mercatorY reaches 0 or 1, which fills the square
 										// image exactly.
 										if(pixYfloat > -85.05112878 && pixYfloat < 85.05112878) {
-											double pjt2 = (pixXfloat+180)/360;
-											double pjt3 = Math.Sin(pixYfloat*Math.PI/180);
-											// At latitude 0, pjt3 is 0 and the log is 0, so pjt4
+											double mercatorX = (pixXfloat+180)/360;
+											double sinLatitude = Math.Sin(pixYfloat*Math.PI/180);
+											// At latitude 0, sinLatitude is 0 and the log is 0, so mercatorY
 											// is 0.5 and the point lands on the middle row.
-											double pjt4 = 0.5-(Math.Log((1+pjt3)/(1-pjt3)))/(4*Math.PI);
+											double mercatorY = 0.5-(Math.Log((1+sinLatitude)/(1-sinLatitude)))/(4*Math.PI);
 											// Needed the +0.5 because if not, there's a gap.
 											// As in the a pixels wide strip of black space runs down the "International Dateline"
 											// or the +180/-180 "line". Not sure why, but this fixes it.
-											pixX = (int)Math.Round(pjt2*(mapWidth-1));	
-											pixY = (int)Math.Round(pjt4*(mapWidth-1)+0.5);	
+											pixX = (int)Math.Round(mercatorX*(mapWidth-1));	
+											pixY = (int)Math.Round(mercatorY*(mapWidth-1)+0.5);	
 										}
 									}
 									/* with radius r=(mapWidth-1)/2 and coordinates laitude L and longitude l
@@ -706,11 +706,11 @@ namespace isa_RAM_MapGen
 										}
 										if(projection == "mercator") {
 											if(gridLat > -85.05112878 && gridLat < 85.05112878) {
-											double pjt2 = (gridLon+180)/360;
-											double pjt3 = Math.Sin(gridLat*Math.PI/180);
-											double pjt4 = 0.5-(Math.Log((1+pjt3)/(1-pjt3)))/(4*Math.PI);
-											int gridX = (int)Math.Round(pjt2*(mapWidth-1));	
-											int gridY = (int)Math.Round(pjt4*(mapWidth-1));	
+											double mercatorX = (gridLon+180)/360;
+											double sinLatitude = Math.Sin(gridLat*Math.PI/180);
+											double mercatorY = 0.5-(Math.Log((1+sinLatitude)/(1-sinLatitude)))/(4*Math.PI);
+											int gridX = (int)Math.Round(mercatorX*(mapWidth-1));	
+											int gridY = (int)Math.Round(mercatorY*(mapWidth-1));	
 												bmp.SetPixel(gridX,gridY,gridColor);
 												gridLat = gridLat+180/((10*mapHeight)-1);
 											} else {
@@ -761,11 +761,11 @@ namespace isa_RAM_MapGen
 										}
 										if(projection == "mercator") {
 											if(gridLat > -85.05112878 && gridLat < 85.05112878) {
-												double pjt2 = (gridLon+180)/360;
-												double pjt3 = Math.Sin(gridLat*Math.PI/180);
-												double pjt4 = 0.5-(Math.Log((1+pjt3)/(1-pjt3)))/(4*Math.PI);
-												int gridX = (int)Math.Round(pjt2*(mapWidth-1));	
-												int gridY = (int)Math.Round(pjt4*(mapWidth-1));	
+												double mercatorX = (gridLon+180)/360;
+												double sinLatitude = Math.Sin(gridLat*Math.PI/180);
+												double mercatorY = 0.5-(Math.Log((1+sinLatitude)/(1-sinLatitude)))/(4*Math.PI);
+												int gridX = (int)Math.Round(mercatorX*(mapWidth-1));	
+												int gridY = (int)Math.Round(mercatorY*(mapWidth-1));	
 												bmp.SetPixel(gridX,gridY,gridColor);
 												gridLon = gridLon+360/((mapHeight)-1);
 											} else {
